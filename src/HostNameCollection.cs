@@ -1,0 +1,9 @@
+using System;
+using System.ComponentModel;
+namespace Belveza.Security
+{
+    [Serializable()]
+    public class HostNameCollection : BindingList<HostName>
+    {
+    }
+}

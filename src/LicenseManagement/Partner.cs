@@ -1,0 +1,9 @@
+using System;
+
+namespace Belveza.Security.LicenseManagement
+{
+    [Serializable()]
+    public class Partner : Company
+    {
+    }
+}

@@ -1,0 +1,101 @@
+using System;
+using System.Linq;
+using System.Text;
+
+namespace Belveza.Security
+{
+    public class PasswordResetter
+    {
+
+        #region Fields
+        
+        private LDAPUrlBuilder m_urlBuilder = null;
+        #endregion
+
+        public PasswordResetter(LDAPUrlBuilder urlBuilder)
+        {
+            this.m_urlBuilder = urlBuilder;
+        }
+        #region Methods
+
+        public void ChangeMyPassword(string domainName, string userName, string newPassword, string currentPassword=null)
+        {
+            try
+            {
+                LDAPUrlBuilder builder = LDAPUrlBuilder.FromDomain(domainName, false, false);
+                System.DirectoryServices.DirectoryEntry entry = null;
+                if (! String.IsNullOrEmpty(m_urlBuilder.UserName))
+                    entry = new System.DirectoryServices.DirectoryEntry(builder.ToString(), m_urlBuilder.UserName, m_urlBuilder.Password);
+                else
+                    entry = new System.DirectoryServices.DirectoryEntry(builder.ToString(), userName, currentPassword);
+                if (entry != null)
+                {
+                    System.DirectoryServices.DirectorySearcher mysearcher = new System.DirectoryServices.DirectorySearcher(entry);
+                    mysearcher.Filter = "(SAMAccountName=" + EscapeLdapFilterValue(userName) + ")";
+                    System.DirectoryServices.SearchResult result = mysearcher.FindOne();
+
+                    if (result != null)
+                    {
+                        System.DirectoryServices.DirectoryEntry userEntry = result.GetDirectoryEntry();
+                        if (userEntry != null)
+                        {
+                            
+                            int val = (int)userEntry.Properties["userAccountControl"].Value;
+                            userEntry.Properties["userAccountControl"].Value = val & ~0x2;
+                            //Initialize password change date
+                            userEntry.Properties["pwdLastSet"].Value = 0;
+                            if (!String.IsNullOrEmpty(currentPassword))
+                                userEntry.Invoke("ChangePassword", new Object[] { currentPassword, newPassword });
+                            else
+                                userEntry.Invoke("SetPassword", new Object[] { newPassword });
+
+                            userEntry.CommitChanges();
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+        }
+
+        private static string EscapeLdapFilterValue(string value)
+        {
+            if (String.IsNullOrEmpty(value))
+                return value;
+            StringBuilder escaped = new StringBuilder(value.Length);
+            foreach (char c in value)
+            {
+                switch (c)
+                {
+                    case '\\':
+                        escaped.Append("\\5c");
+                        break;
+                    case '*':
+                        escaped.Append("\\2a");
+                        break;
+                    case '(':
+                        escaped.Append("\\28");
+                        break;
+                    case ')':
+                        escaped.Append("\\29");
+                        break;
+                    case '\0':
+                        escaped.Append("\\00");
+                        break;
+                    default:
+                        escaped.Append(c);
+                        break;
+                }
+            }
+            return escaped.ToString();
+        }
+
+        public void ResetPassword(string userName,string password)
+        {
+
+        }
+        #endregion
+    }
+}

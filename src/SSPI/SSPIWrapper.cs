@@ -1,0 +1,11 @@
+namespace Belveza.Security.SSPI
+{
+    public class SSPIWrapper
+    {
+        public SSPIWrapper()
+        {
+        }
+    }
+
+  
+}

@@ -97,7 +97,7 @@ namespace Belveza.Security.Certificates
 
                 // generate the root certificate
                 // the root certificate will have a validity period of 10 years
-                var ca = CertificateTools.CreateCaCertificate(m_caName, m_rootPassword, keyStrength: m_keySize, validYears: 3650);
+                var ca = CertificateTools.CreateCaCertificate(m_caName, m_rootPassword, keyStrength: m_keySize, validYears: 10);
                 CertificateTools.SaveCertificateToPfxFile(pfxFile, m_rootPassword, ca);
 
                 // write the certificate file
@@ -111,7 +111,7 @@ namespace Belveza.Security.Certificates
                     // generate intermediate certificates if needed
                     for (int certNo = 1; certNo <= intermediateCount; certNo += 1)
                     {
-                        var subCa = CertificateTools.CreateCaCertificate($"{m_caName} - Intermediate {certNo}", m_rootPassword, parent, keyStrength: m_keySize, validYears: 3650);
+                        var subCa = CertificateTools.CreateCaCertificate($"{m_caName} - Intermediate {certNo}", m_rootPassword, parent, keyStrength: m_keySize, validYears: 10);
                         var subPubKeyCert = CertificateTools.ExportCertificatePublicKey(parent);
 
                         string subCaPfxFileName = Path.Combine(m_dirPath, $"intermediate-{certNo}.pfx");

@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using Belveza.Security;
+using Belveza.Security.Certificates;
+using Org.BouncyCastle.OpenSsl;
+using Xunit;
+
+namespace Belveza.Security.Tests;
+
+/// <summary>
+/// A certificate authority with one intermediate in a temp folder, shared by the certificate tests.
+/// </summary>
+public sealed class TestAuthority : IDisposable
+{
+    public string Folder { get; } = Directory.CreateTempSubdirectory("ca-").FullName;
+
+    public TestAuthority()
+    {
+        using var ca = new CACertificateAuthority(Folder, "Test Root");
+        ca.Init(intermediateCount: 1);
+    }
+
+    public string Password => Utils.DecryptPassword(File.ReadAllText(Path.Combine(Folder, "pwd.txt")));
+
+    public string MakeServerCertificate(string name)
+    {
+        using var ca = new CACertificateAuthority(Folder);
+        ca.Init();
+        return ca.MakeServerCertificate(name, 1, new[] { name }, new[] { "127.0.0.1" });
+    }
+
+    public void Dispose() => Directory.Delete(Folder, true);
+}
+
+public class CertificateTests : IClassFixture<TestAuthority>
+{
+    readonly TestAuthority m_ca;
+
+    public CertificateTests(TestAuthority ca) => m_ca = ca;
+
+    X509Certificate2Collection OpenPfx(string fileName) => X509CertificateLoader.LoadPkcs12CollectionFromFile(fileName, m_ca.Password);
+
+    [Fact]
+    public void InitWritesRootAndIntermediateValidForTenYears()
+    {
+        foreach (var name in new[] { "ca.pfx", "ca.cer", "intermediate-1.pfx", "intermediate-1.cer" })
+            Assert.True(File.Exists(Path.Combine(m_ca.Folder, name)), name);
+        Assert.True(Utils.IsEncrypted(File.ReadAllText(Path.Combine(m_ca.Folder, "pwd.txt"))));
+
+        var root = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(m_ca.Folder, "ca.cer"));
+        var intermediate = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(m_ca.Folder, "intermediate-1.cer"));
+        Assert.Equal("CN=Test Root", root.Subject);
+        Assert.Equal(root.Subject, intermediate.Issuer);
+        foreach (var cert in new[] { root, intermediate })
+        {
+            Assert.InRange((cert.NotAfter - cert.NotBefore).TotalDays, 3650, 3653);
+            Assert.True(cert.Extensions.OfType<X509BasicConstraintsExtension>().Single().CertificateAuthority);
+        }
+
+        using var reopened = new CACertificateAuthority(m_ca.Folder);
+        reopened.Init();
+        Assert.Equal("Test Root", reopened.Name);
+    }
+
+    [Fact]
+    public void InitWithoutNameThrows()
+    {
+        var folder = Path.Combine(m_ca.Folder, "unnamed");
+        Assert.Throws<ArgumentException>(() => new CACertificateAuthority(folder).Init());
+        Assert.False(Directory.Exists(folder));
+    }
+
+    [Fact]
+    public void ServerCertificateChainsToRootWithoutCAKey()
+    {
+        var pfx = OpenPfx(m_ca.MakeServerCertificate("server.test"));
+
+        var leaf = Assert.Single(pfx, c => c.HasPrivateKey);
+        Assert.Equal("CN=server.test", leaf.Subject);
+        Assert.Equal(2, pfx.Count(c => !c.HasPrivateKey));
+
+        var names = leaf.Extensions.OfType<X509SubjectAlternativeNameExtension>().Single();
+        Assert.Equal(new[] { "server.test" }, names.EnumerateDnsNames());
+        Assert.Equal("127.0.0.1", names.EnumerateIPAddresses().Single().ToString());
+        Assert.Equal("1.3.6.1.5.5.7.3.1", leaf.Extensions.OfType<X509EnhancedKeyUsageExtension>().Single().EnhancedKeyUsages[0].Value);
+        Assert.False(leaf.Extensions.OfType<X509BasicConstraintsExtension>().Single().CertificateAuthority);
+
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        chain.ChainPolicy.CustomTrustStore.Add(X509CertificateLoader.LoadCertificateFromFile(Path.Combine(m_ca.Folder, "ca.cer")));
+        chain.ChainPolicy.ExtraStore.AddRange(pfx);
+        Assert.True(chain.Build(leaf), string.Join(", ", chain.ChainStatus.Select(s => s.StatusInformation)));
+        Assert.Equal(3, chain.ChainElements.Count);
+    }
+
+    [Fact]
+    public void JoinerAddsDerAndPemCertificatesToTheLeaf()
+    {
+        using var ca = new CACertificateAuthority(m_ca.Folder);
+        ca.Init();
+        var pfxFile = ca.MakeDeviceCertificate("device.test");
+        var root = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(m_ca.Folder, "ca.cer"));
+        var intermediate = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(m_ca.Folder, "intermediate-1.cer"));
+        var pemFile = Path.Combine(m_ca.Folder, "intermediate.pem");
+        File.WriteAllText(pemFile, intermediate.ExportCertificatePem());
+
+        CertificateJoiner.JoinCertificates(pfxFile, new[] { Path.Combine(m_ca.Folder, "ca.cer"), pemFile }, m_ca.Password);
+
+        var joined = OpenPfx(pfxFile);
+        Assert.Equal("CN=device.test", Assert.Single(joined, c => c.HasPrivateKey).Subject);
+        Assert.Equal(new[] { intermediate.Thumbprint, root.Thumbprint }.Order(), joined.Where(c => !c.HasPrivateKey).Select(c => c.Thumbprint).Order());
+
+        var publicOnly = Path.Combine(m_ca.Folder, "public.pfx");
+        File.WriteAllBytes(publicOnly, new X509Certificate2Collection(root).Export(X509ContentType.Pkcs12, "pwd"));
+        Assert.Throws<InvalidOperationException>(() => CertificateJoiner.JoinCertificates(publicOnly, new[] { pemFile }, "pwd"));
+    }
+
+    [Fact]
+    public void GetPEMDataExportsKeyCertificateAndChain()
+    {
+        var pem = PKCSTools.GetPEMData(m_ca.MakeServerCertificate("pem.test"), m_ca.Password);
+
+        Assert.NotNull(new PemReader(new StringReader(pem["key.pem"])).ReadObject());
+        Assert.Equal("CN=pem.test", X509Certificate2.CreateFromPem(pem["cert.cer"]).Subject);
+        var chain = pem.Keys.Where(k => k.StartsWith("chain")).Select(k => X509Certificate2.CreateFromPem(pem[k]).Subject).ToArray();
+        Assert.Contains("CN=Test Root - Intermediate 1", chain);
+    }
+}

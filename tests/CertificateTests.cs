@@ -24,10 +24,19 @@ public sealed class TestAuthority : IDisposable
 
     public string Password => Utils.DecryptPassword(File.ReadAllText(Path.Combine(Folder, "pwd.txt")));
 
+    /// <summary>
+    /// The authority reopened from its folder, as a caller that did not create it gets it.
+    /// </summary>
+    public CACertificateAuthority Open()
+    {
+        var ca = new CACertificateAuthority(Folder);
+        ca.Init();
+        return ca;
+    }
+
     public string MakeServerCertificate(string name)
     {
-        using var ca = new CACertificateAuthority(Folder);
-        ca.Init();
+        using var ca = Open();
         return ca.MakeServerCertificate(name, 1, new[] { name }, new[] { "127.0.0.1" });
     }
 
@@ -59,8 +68,7 @@ public class CertificateTests : IClassFixture<TestAuthority>
             Assert.True(cert.Extensions.OfType<X509BasicConstraintsExtension>().Single().CertificateAuthority);
         }
 
-        using var reopened = new CACertificateAuthority(m_ca.Folder);
-        reopened.Init();
+        using var reopened = m_ca.Open();
         Assert.Equal("Test Root", reopened.Name);
     }
 
@@ -99,8 +107,7 @@ public class CertificateTests : IClassFixture<TestAuthority>
     [Fact]
     public void JoinerAddsDerAndPemCertificatesToTheLeaf()
     {
-        using var ca = new CACertificateAuthority(m_ca.Folder);
-        ca.Init();
+        using var ca = m_ca.Open();
         var pfxFile = ca.MakeDeviceCertificate("device.test");
         var root = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(m_ca.Folder, "ca.cer"));
         var intermediate = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(m_ca.Folder, "intermediate-1.cer"));

@@ -25,6 +25,7 @@ public class OpenSSLCommandBuilder
         }
         if (!string.IsNullOrEmpty(password))
         {
+            arguments += " -aes256";
             if (usePwdFile)
             {
                 // The temp file is left on disk after the call.

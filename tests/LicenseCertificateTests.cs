@@ -85,4 +85,26 @@ public class LicenseCertificateTests : IDisposable
         Assert.Equal("SN-1", LicenseCertificate.LoadByMACAddress(fileName).SerialNumber);
         Assert.Throws<Exception>(() => LicenseCertificate.LoadByMACAddress(Write(MakeCertificate("host-a").GetEncryptedVersion("other"))));
     }
+
+    [Fact]
+    public void GetByProductFindsTheProductsOptionsIgnoringCase()
+    {
+        var options = new LicenseOptionCollection();
+        options.AddOption("Server", "Users", "10");
+        options.AddOption("Client", "Users", "5");
+        options.AddOption("SERVER", "Cores", "4");
+
+        var serverOptions = options.GetByProduct("server");
+        Assert.Equal(new[] { "Users", "Cores" }, Array.ConvertAll(serverOptions, o => o.Name));
+        Assert.NotEqual(serverOptions[0].Id, serverOptions[1].Id);
+        Assert.Empty(options.GetByProduct("other"));
+    }
+
+    [Fact]
+    public void FolderNameReplacesInvalidCharactersAndFallsBackToIdAndCaption()
+    {
+        Assert.Equal("a_b_c", new Product { Name = "a/b\0c" }.GetFolderName());
+        Assert.Equal("p1", new Product { Id = "p1", Caption = "Caption" }.GetFolderName());
+        Assert.Equal("Caption", new Product { Caption = "Caption" }.GetFolderName());
+    }
 }

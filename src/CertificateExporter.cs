@@ -77,6 +77,7 @@ public class CertificateExporter : IDisposable
             request.MaximumAutomaticRedirections = 30;
             request.AllowAutoRedirect = true;
             request.CookieContainer = new CookieContainer();
+            request.ServerCertificateValidationCallback = (sender, cer, chain, errors) => { ret = new X509Certificate2(cer); return true; };
             HttpWebResponse response = null;
             try
             {
@@ -95,12 +96,6 @@ public class CertificateExporter : IDisposable
                 }
                 catch (Exception) { }
             }
-
-            try
-            {
-                ret = new X509Certificate2(request.ServicePoint.Certificate);
-            }
-            catch (Exception) { }
         }
         else if (m_uri.Scheme == "ldaps")
         {

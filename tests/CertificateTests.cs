@@ -1,10 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using Belveza.Security;
 using Belveza.Security.Certificates;
 using Org.BouncyCastle.OpenSsl;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Belveza.Security.Tests;
@@ -134,5 +138,52 @@ public class CertificateTests : IClassFixture<TestAuthority>
         Assert.Equal("CN=pem.test", X509Certificate2.CreateFromPem(pem["cert.cer"]).Subject);
         var chain = pem.Keys.Where(k => k.StartsWith("chain")).Select(k => X509Certificate2.CreateFromPem(pem[k]).Subject).ToArray();
         Assert.Contains("CN=Test Root - Intermediate 1", chain);
+    }
+
+    /// <summary>
+    /// Serves TLS with the certificate on the listener and answers one HTTP request.
+    /// </summary>
+    static async Task AnswerOneRequest(TcpListener listener, X509Certificate2 certificate)
+    {
+        using var client = await listener.AcceptTcpClientAsync();
+        using var ssl = new SslStream(client.GetStream());
+        await ssl.AuthenticateAsServerAsync(certificate);
+        var reader = new StreamReader(ssl);
+        while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+        await ssl.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok"u8.ToArray());
+    }
+
+    [Fact]
+    public void ExporterFetchesTheHttpsServerCertificate()
+    {
+        var serverCertificate = Assert.Single(OpenPfx(m_ca.MakeServerCertificate("tls.test")), c => c.HasPrivateKey);
+        foreach (var userInfo in new[] { "", "user:pwd@" })
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var server = AnswerOneRequest(listener, serverCertificate);
+            using (var exporter = new CertificateExporter($"https://{userInfo}127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/"))
+            {
+                Assert.Equal(serverCertificate.Thumbprint, exporter.GetCertificate()?.Thumbprint);
+                Assert.Null(exporter.ConnectionException);
+                Assert.Equal("https_127.0.0.1.cer", exporter.GetExportFileName());
+            }
+            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+            server.Wait(TimeSpan.FromSeconds(10));
+            listener.Stop();
+        }
+    }
+
+    [Fact]
+    public void ExporterWithoutServerReturnsNullAndKeepsTheError()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        using var exporter = new CertificateExporter($"https://127.0.0.1:{port}/");
+        Assert.Null(exporter.GetCertificate());
+        Assert.IsType<WebException>(exporter.ConnectionException);
     }
 }

@@ -43,7 +43,11 @@ public class AuthenticodeHelper
         {
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = signTool;
-
+            var arguments = new List<string> { "sign", "/f", certFileName };
+            if (!string.IsNullOrEmpty(certPwd)) arguments.AddRange(new[] { "/p", certPwd });
+            if (!string.IsNullOrEmpty(timeStampServer)) arguments.AddRange(new[] { "/t", timeStampServer });
+            arguments.Add(file);
+            arguments.ForEach(psi.ArgumentList.Add);
 
             psi.UseShellExecute = false;
             using (var process = Process.Start(psi))

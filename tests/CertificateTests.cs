@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using Belveza.Security;
 using Belveza.Security.Certificates;
+using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.OpenSsl;
 using System.Threading.Tasks;
 using Xunit;
@@ -185,5 +186,27 @@ public class CertificateTests : IClassFixture<TestAuthority>
         using var exporter = new CertificateExporter($"https://127.0.0.1:{port}/");
         Assert.Null(exporter.GetCertificate());
         Assert.IsType<WebException>(exporter.ConnectionException);
+    }
+
+    [Fact]
+    public void SignFilesSignsACopyOfTheLibraryWithTheCertificate()
+    {
+        var library = typeof(AuthenticodeHelper).Assembly.Location;
+        var original = File.ReadAllBytes(library);
+        var copy = Path.Combine(m_ca.Folder, "signed.dll");
+        File.Copy(library, copy);
+        using var ca = m_ca.Open();
+        var pfxFile = ca.MakeDeviceCertificate("signer.test");
+
+        new AuthenticodeHelper().SignFiles(new[] { copy }, pfxFile, m_ca.Password);
+
+        var signatureFile = Path.Combine(m_ca.Folder, "signature.p7");
+        OpenSSLTests.Run("osslsigncode", $"extract-signature -in \"{copy}\" -out \"{signatureFile}\"");
+        var signature = new CmsSignedData(File.ReadAllBytes(signatureFile));
+        var signer = Assert.Single(signature.GetSignerInfos().GetSigners());
+        var signerCertificate = Assert.Single(signature.GetCertificates().EnumerateMatches(signer.SignerID));
+        Assert.True(signer.Verify(signerCertificate));
+        Assert.Equal(Assert.Single(OpenPfx(pfxFile), c => c.HasPrivateKey).RawData, signerCertificate.GetEncoded());
+        Assert.Equal(original, File.ReadAllBytes(library));
     }
 }

@@ -17,18 +17,23 @@ public class OpenSSLTests : IDisposable
     public void Dispose() => Directory.Delete(m_folder, true);
 
     /// <summary>
+    /// Runs a program and asserts that it succeeds.
+    /// </summary>
+    internal static void Run(string fileName, string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo(fileName, arguments) { RedirectStandardError = true });
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, error);
+    }
+
+    /// <summary>
     /// Runs openssl with MakeKey's arguments and reads the key file back with the password.
     /// </summary>
     AsymmetricKeyParameter MakeAndReadKey(string algorithm, string password, bool usePwdFile, string expectedHeader)
     {
         var fileName = Path.Combine(m_folder, Guid.NewGuid() + ".pem");
-        var arguments = new OpenSSLCommandBuilder().MakeKey(fileName, algorithm, password, usePwdFile);
-        using (var process = Process.Start(new ProcessStartInfo("openssl", arguments) { RedirectStandardError = true }))
-        {
-            var error = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, error);
-        }
+        Run("openssl", new OpenSSLCommandBuilder().MakeKey(fileName, algorithm, password, usePwdFile));
         var pem = File.ReadAllText(fileName);
         Assert.StartsWith(expectedHeader, pem);
         var reader = new PemReader(new StringReader(pem), new PasswordStore((password ?? string.Empty).ToCharArray()));

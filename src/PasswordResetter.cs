@@ -94,7 +94,17 @@ namespace Belveza.Security
 
         public void ResetPassword(string userName,string password)
         {
+            System.DirectoryServices.DirectoryEntry entry = new System.DirectoryServices.DirectoryEntry(m_urlBuilder.ToString(), m_urlBuilder.UserName, m_urlBuilder.Password);
+            System.DirectoryServices.DirectorySearcher mysearcher = new System.DirectoryServices.DirectorySearcher(entry);
+            mysearcher.Filter = "(SAMAccountName=" + EscapeLdapFilterValue(userName) + ")";
+            System.DirectoryServices.SearchResult result = mysearcher.FindOne();
 
+            if (result != null)
+            {
+                System.DirectoryServices.DirectoryEntry userEntry = result.GetDirectoryEntry();
+                userEntry.Invoke("SetPassword", new Object[] { password });
+                userEntry.CommitChanges();
+            }
         }
         #endregion
     }

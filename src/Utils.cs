@@ -252,6 +252,24 @@ namespace Belveza.Security
         {
             if (entries != null)
             {
+                FileSystemSecurity security;
+                if (Directory.Exists(fileNameOrDir))
+                    security = new DirectoryInfo(fileNameOrDir).GetAccessControl();
+                else if (File.Exists(fileNameOrDir))
+                    security = new FileInfo(fileNameOrDir).GetAccessControl();
+                else
+                    throw new FileNotFoundException("Cannot find file/directory: " + fileNameOrDir);
+
+                foreach (AceEntry entry in entries)
+                {
+                    IdentityReference identity = !String.IsNullOrEmpty(entry.SecurityIdentifier) ? new SecurityIdentifier(entry.SecurityIdentifier) : new NTAccount(entry.PrincipalName);
+                    security.AddAccessRule(new FileSystemAccessRule(identity, entry.FileSystemRights, AccessControlType.Allow));
+                }
+
+                if (security is DirectorySecurity dSecurity)
+                    new DirectoryInfo(fileNameOrDir).SetAccessControl(dSecurity);
+                else
+                    new FileInfo(fileNameOrDir).SetAccessControl((FileSecurity)security);
             }
         }
 

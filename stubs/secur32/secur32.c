@@ -100,7 +100,8 @@ int32_t AcceptSecurityContext(SecHandle *credential, SecHandle *context, SecBuff
                               uint32_t targetDataRep, SecHandle *newContext, SecBufferDesc *output,
                               uint32_t *contextAttributes, SecInteger *expiry)
 {
-    if (credential->dwUpper != &credentials_tag || (context != NULL && find_context(context) == NULL))
+    Context *state = find_context(context);
+    if (credential->dwUpper != &credentials_tag || (context != NULL && state == NULL))
         return SEC_E_INVALID_HANDLE;
     if (input->cBuffers < 1 || output->cBuffers < 1 || input->pBuffers->BufferType != SECBUFFER_TOKEN)
         return SEC_E_INVALID_TOKEN;
@@ -116,7 +117,7 @@ int32_t AcceptSecurityContext(SecHandle *credential, SecHandle *context, SecBuff
             return SEC_E_INVALID_TOKEN;
         if (out->cbBuffer < TOKEN_SIZE)
             return SEC_E_BUFFER_TOO_SMALL;
-        Context *state = calloc(1, sizeof(Context));
+        state = calloc(1, sizeof(Context));
         if (state == NULL || getentropy(state->challenge, CHALLENGE_SIZE) != 0)
         {
             free(state);
@@ -130,7 +131,6 @@ int32_t AcceptSecurityContext(SecHandle *credential, SecHandle *context, SecBuff
         return SEC_I_CONTINUE_NEEDED;
     }
 
-    Context *state = find_context(context);
     *newContext = *context;
     if (in->cbBuffer != TOKEN_SIZE || memcmp(in->pvBuffer, "RESP", 4) != 0)
         return SEC_E_INVALID_TOKEN;

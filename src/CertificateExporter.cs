@@ -40,15 +40,12 @@ public class CertificateExporter : IDisposable
         }
 
         m_useDefaultCredentials = useDefaultCrenditials;
-
-        CertificateTools.ToggleAcceptAllHttpCerts(true);
     }
 
     public Exception ConnectionException { get { return m_connectionException; } }
 
     public void Dispose()
     {
-        CertificateTools.ToggleAcceptAllHttpCerts(false);
     }
 
     public X509Certificate2 GetCertificate(bool getRootCertificate = false)

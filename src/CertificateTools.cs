@@ -14,14 +14,6 @@ namespace Belveza.Security;
 public static class CertificateTools
 {
     /// <summary>
-    /// While on, HTTPS server certificates are accepted whatever their trust; off restores the default.
-    /// </summary>
-    public static void ToggleAcceptAllHttpCerts(bool acceptAll)
-    {
-        ServicePointManager.ServerCertificateValidationCallback = acceptAll ? (sender, certificate, chain, errors) => true : null;
-    }
-
-    /// <summary>
     /// Creates a CA certificate with its exportable private key, self-signed without parent, else signed by parent.
     /// </summary>
     public static X509Certificate2 CreateCaCertificate(string subjectName, string password, X509Certificate2 parent = null, int keyStrength = 256, int validYears = 10)

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace Belveza.Security;
@@ -28,9 +29,10 @@ public class OpenSSLCommandBuilder
             arguments += " -aes256";
             if (usePwdFile)
             {
-                // The temp file is left on disk after the call.
+                // The temp file stays for the caller's openssl run and is deleted when the process exits.
                 var passwordFileName = Path.GetTempFileName();
                 File.WriteAllText(passwordFileName, password);
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => File.Delete(passwordFileName);
                 arguments += " -pass \"file:" + passwordFileName + "\"";
             }
             else

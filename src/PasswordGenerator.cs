@@ -110,7 +110,7 @@ namespace Belveza.Security
                     validChars.Add(NUMBERS);
 
                 var validCharString = String.Join(String.Empty, validChars.ToArray());
-                int nSize = GetCryptographicRandomNumber(this.Minimum, this.Maximum);
+                int nSize = GetCryptographicRandomNumber(this.Minimum, this.Maximum + 1);
                 var charArray = validCharString.ToCharArray();
                 for (int i = 0; i < nSize; i++)
                 {
@@ -259,6 +259,10 @@ namespace Belveza.Security
                 {
                     this.minSize = DefaultMinimum;
                 }
+                if (this.minSize > this.maxSize)
+                {
+                    this.maxSize = this.minSize;
+                }
             }
         }
 
@@ -273,7 +277,7 @@ namespace Belveza.Security
                 this.maxSize = value;
                 if (this.minSize > this.maxSize)
                 {
-                    this.maxSize = DefaultMaximum;
+                    this.maxSize = this.minSize;
                 }
             }
         }

@@ -28,22 +28,20 @@ namespace Belveza.Security
                     entry = new System.DirectoryServices.DirectoryEntry(builder.ToString(), m_urlBuilder.UserName, m_urlBuilder.Password);
                 else
                     entry = new System.DirectoryServices.DirectoryEntry(builder.ToString(), userName, currentPassword);
+                using (entry)
                 if (entry != null)
                 {
-                    System.DirectoryServices.DirectorySearcher mysearcher = new System.DirectoryServices.DirectorySearcher(entry);
+                    using System.DirectoryServices.DirectorySearcher mysearcher = new System.DirectoryServices.DirectorySearcher(entry);
                     mysearcher.Filter = "(SAMAccountName=" + EscapeLdapFilterValue(userName) + ")";
                     System.DirectoryServices.SearchResult result = mysearcher.FindOne();
 
                     if (result != null)
                     {
-                        System.DirectoryServices.DirectoryEntry userEntry = result.GetDirectoryEntry();
+                        using System.DirectoryServices.DirectoryEntry userEntry = result.GetDirectoryEntry();
                         if (userEntry != null)
                         {
-                            
-                            int val = (int)userEntry.Properties["userAccountControl"].Value;
-                            userEntry.Properties["userAccountControl"].Value = val & ~0x2;
                             //Initialize password change date
-                            userEntry.Properties["pwdLastSet"].Value = 0;
+                            userEntry.Properties["pwdLastSet"].Value = -1;
                             if (!String.IsNullOrEmpty(currentPassword))
                                 userEntry.Invoke("ChangePassword", new Object[] { currentPassword, newPassword });
                             else
@@ -94,14 +92,14 @@ namespace Belveza.Security
 
         public void ResetPassword(string userName,string password)
         {
-            System.DirectoryServices.DirectoryEntry entry = new System.DirectoryServices.DirectoryEntry(m_urlBuilder.ToString(), m_urlBuilder.UserName, m_urlBuilder.Password);
-            System.DirectoryServices.DirectorySearcher mysearcher = new System.DirectoryServices.DirectorySearcher(entry);
+            using System.DirectoryServices.DirectoryEntry entry = new System.DirectoryServices.DirectoryEntry(m_urlBuilder.ToString(), m_urlBuilder.UserName, m_urlBuilder.Password);
+            using System.DirectoryServices.DirectorySearcher mysearcher = new System.DirectoryServices.DirectorySearcher(entry);
             mysearcher.Filter = "(SAMAccountName=" + EscapeLdapFilterValue(userName) + ")";
             System.DirectoryServices.SearchResult result = mysearcher.FindOne();
 
             if (result != null)
             {
-                System.DirectoryServices.DirectoryEntry userEntry = result.GetDirectoryEntry();
+                using System.DirectoryServices.DirectoryEntry userEntry = result.GetDirectoryEntry();
                 userEntry.Invoke("SetPassword", new Object[] { password });
                 userEntry.CommitChanges();
             }

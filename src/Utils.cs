@@ -141,7 +141,16 @@ namespace Belveza.Security
             DirectoryInfo dInfo = new DirectoryInfo(path);
             DirectorySecurity dSecurity = dInfo.GetAccessControl();
             var rules = dSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier));
-            return rules.OfType<FileSystemAccessRule>().Any(r => (r.FileSystemRights & rights) != 0 && r.IdentityReference.Value == user.User.Value);
+            var userRules = rules.OfType<FileSystemAccessRule>().Where(r => r.IdentityReference.Value == user.User.Value);
+            FileSystemRights allowed = 0, denied = 0;
+            foreach (var r in userRules)
+            {
+                if (r.AccessControlType == AccessControlType.Allow)
+                    allowed |= r.FileSystemRights;
+                else
+                    denied |= r.FileSystemRights;
+            }
+            return (allowed & ~denied & rights) == rights;
         }
 
 
@@ -180,7 +189,7 @@ namespace Belveza.Security
             {
                 String accountName = rule.IdentityReference.Value;
 
-                AceEntry e = result.FirstOrDefault(i => i.PrincipalName == accountName);
+                AceEntry e = result.FirstOrDefault(i => i.PrincipalName == accountName || i.SecurityIdentifier == accountName);
                 if (e == null) e = new AceEntry();
                 e.FileSystemRights |= rule.FileSystemRights;
                 e.PrincipalName = accountName;
@@ -194,7 +203,7 @@ namespace Belveza.Security
                     e.SecurityIdentifier = pn;
                 }
 
-                result.Add(e);
+                if (!result.Contains(e)) result.Add(e);
             }
 
             return result;
@@ -422,14 +431,6 @@ namespace Belveza.Security
                 {
                     NTAccount account = new NTAccount(newOwner);
                     FileSecurity sec = fInfo.GetAccessControl(AccessControlSections.Access);
-
-                    foreach (var access in sec.GetAccessRules(true, true, typeof(NTAccount)))
-                    {
-                        if (access is FileSystemAccessRule)
-                        {
-                            sec.RemoveAccessRule((FileSystemAccessRule)access);
-                        }
-                    }
 
                     sec.AddAccessRule(new FileSystemAccessRule(newOwner, FileSystemRights.ReadAndExecute, AccessControlType.Allow));
                     sec.SetOwner(account);

@@ -28,6 +28,8 @@ public class AccessControlTests
         var name = new AceEntry { PrincipalName = "CORP\\alice" };
         Assert.False(name.IsWellKnown);
         Assert.False(name.IsSecurityIdentifier);
+        Assert.False(name.IsAdmin);
+        Assert.False(name.IsSystem);
 
         var nameWithSid = new AceEntry { PrincipalName = "BUILTIN\\Users", SecurityIdentifier = "S-1-5-32-545" };
         Assert.True(nameWithSid.IsWellKnown);

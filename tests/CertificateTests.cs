@@ -165,6 +165,7 @@ public class CertificateTests : IClassFixture<TestAuthority>
             var server = AnswerOneRequest(listener, serverCertificate);
             using (var exporter = new CertificateExporter($"https://{userInfo}127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/"))
             {
+                Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
                 Assert.Equal(serverCertificate.Thumbprint, exporter.GetCertificate()?.Thumbprint);
                 Assert.Null(exporter.ConnectionException);
                 Assert.Equal("https_127.0.0.1.cer", exporter.GetExportFileName());

@@ -54,14 +54,15 @@ public class PasswordTests
     }
 
     [Fact]
-    public void LengthKeepsMinimumOfEightAndResetsMaximumBelowMinimum()
+    public void LengthKeepsMinimumOfEightAndMaximumNotBelowMinimum()
     {
         var shortLength = PasswordGenerator.NewInstance().Length(4, 6);
         Assert.Equal(8, shortLength.Minimum);
         Assert.Equal(8, shortLength.Generate().Length);
 
-        Assert.Equal(8, PasswordGenerator.NewInstance().Length(12, 10).Maximum);
-        Assert.InRange(PasswordGenerator.NewInstance().Length(10, 12).Generate().Length, 10, 11);
+        Assert.Equal(12, PasswordGenerator.NewInstance().Length(12, 10).Maximum);
+        Assert.Equal(20, PasswordGenerator.NewInstance().Length(20).Generate().Length);
+        Assert.InRange(PasswordGenerator.NewInstance().Length(10, 12).Generate().Length, 10, 12);
     }
 
     [Fact]

@@ -52,6 +52,17 @@ public class SSPITests
     }
 
     [Fact]
+    public void EachConnectionsServerGivesItsCredentialsBack()
+    {
+        for (int i = 0; i < 100; i++)
+        {
+            using var server = StartServer("Negotiate");
+            server.ProcessInboundPackage(Answer(server.ProcessInboundPackage(Hello), 1));
+            Assert.Equal(SSPIAuthState.AuthSuccess, server.State);
+        }
+    }
+
+    [Fact]
     public void UnknownPackageAndEmptyTokenThrow()
     {
         Assert.Equal("Invalid package Kerberos", Assert.Throws<Exception>(() => new SSPIServer("Kerberos")).Message);

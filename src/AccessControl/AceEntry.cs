@@ -77,7 +77,7 @@ namespace Belveza.Security.AccessControl
                 // SecurityIdentifier wins; PrincipalName is read only when SecurityIdentifier is
                 // null or empty.
                 String secId = !String.IsNullOrEmpty(this.SecurityIdentifier) ? this.SecurityIdentifier : this.PrincipalName;
-                if ( !String.IsNullOrEmpty(secId))
+                if (Utils.IsSecurityIdentifer(secId) || Utils.IsWellKnownSecurityIdentifier(secId))
                 {
                     SecurityIdentifier sidAce = new SecurityIdentifier(secId);
                     // The domain argument may be null because the built-in Administrators SID
@@ -88,7 +88,8 @@ namespace Belveza.Security.AccessControl
                         return true;
                     }
                 }
-                // Both values null or empty also yields false, without building any SID.
+                // Both values null or empty, or a value not in SID string form, also yields false,
+                // without building any SID.
                 return false;
             }
         }
@@ -101,9 +102,9 @@ namespace Belveza.Security.AccessControl
             get
             {
                 string secId = !string.IsNullOrEmpty(this.SecurityIdentifier) ? this.SecurityIdentifier : this.PrincipalName;
-                if (!string.IsNullOrEmpty(secId))
+                if (Utils.IsSecurityIdentifer(secId) || Utils.IsWellKnownSecurityIdentifier(secId))
                 {
-                    // Same rules as IsAdmin: throws on a value not in SID string form.
+                    // Same rules as IsAdmin: false for a value not in SID string form.
                     SecurityIdentifier sidAce = new SecurityIdentifier(secId);
                     SecurityIdentifier sidSys = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
                     if (sidAce.Equals(sidSys))

@@ -83,6 +83,12 @@ namespace Belveza.Security.SSPI
                                                             ref SSPIInterface.SECURITY_INTEGER ptsExpiry);
 
         [DllImport("secur32.dll", SetLastError = true)]
+        public static extern Int32 FreeCredentialsHandle(ref SSPIInterface.SECURITY_HANDLE phCredential);
+
+        [DllImport("secur32.dll", SetLastError = true)]
+        public static extern Int32 FreeContextBuffer(IntPtr pvContextBuffer);
+
+        [DllImport("secur32.dll", SetLastError = true)]
         public static extern Int32 QuerySecurityPackageInfo(String pszPackageName, out IntPtr ppPackageInfo);
 
         [DllImport("secur32.dll", SetLastError = true)]

@@ -11,6 +11,7 @@ namespace Belveza.Security.SSPI
         private SSPIInterface.SecPkgInfo m_packageInfo;
         private SSPIAuthState m_state = SSPIAuthState.None;
         private Boolean m_hasContext = false;
+        private Boolean m_hasCredentials = false;
 
         public SSPIAuthState State
         {
@@ -28,6 +29,7 @@ namespace Belveza.Security.SSPI
                 throw new Exception("Invalid package " + packageName);
 
             m_packageInfo = (SSPIInterface.SecPkgInfo)Marshal.PtrToStructure(packageInfo, typeof(SSPIInterface.SecPkgInfo));
+            SSPIInterface.FreeContextBuffer(packageInfo);
             m_packageName = packageName;
         }
 
@@ -37,6 +39,11 @@ namespace Belveza.Security.SSPI
             {
                 SSPIInterface.DeleteSecurityContext(ref m_context);
                 m_hasContext = false;
+            }
+            if (m_hasCredentials)
+            {
+                SSPIInterface.FreeCredentialsHandle(ref m_credentials);
+                m_hasCredentials = false;
             }
         }
 
@@ -59,6 +66,7 @@ namespace Belveza.Security.SSPI
 
             if (result != (Int32)SSPIError.SEC_E_OK)
                 throw new Exception("Error while acquiring credentials");
+            m_hasCredentials = true;
         }
 
         /// <exception cref="Exception"></exception>

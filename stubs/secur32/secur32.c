@@ -7,7 +7,10 @@
  *   second token "RESP" + each of those bytes + 1 -> SEC_E_OK
  *   second token "RESP" + 8 other bytes           -> SEC_E_LOGON_DENIED
  *   any other token                               -> SEC_E_INVALID_TOKEN
- * The packages "Negotiate" and "NTLM" are known; any other name is SEC_E_SECPKG_NOT_FOUND.
+ * The packages "Negotiate" and "NTLM" are known; any other name is SEC_E_SECPKG_NOT_FOUND. Their infos
+ * are static, so FreeContextBuffer has nothing to free. Credentials take one of MAX_CREDENTIALS slots
+ * until FreeCredentialsHandle gives it back; with all slots taken, AcquireCredentialsHandle answers
+ * SEC_E_INSUFFICIENT_MEMORY.
  */
 #include <stdint.h>
 #include <stdlib.h>
@@ -23,10 +26,12 @@
 #define SEC_E_NO_IMPERSONATION ((int32_t)0x8009030B)
 #define SEC_E_LOGON_DENIED ((int32_t)0x8009030C)
 #define SEC_E_INTERNAL_ERROR ((int32_t)0x80090304)
+#define SEC_E_INSUFFICIENT_MEMORY ((int32_t)0x80090300)
 #define SEC_E_BUFFER_TOO_SMALL ((int32_t)0x80090321)
 #define SECBUFFER_TOKEN 2
 #define CHALLENGE_SIZE 8
 #define TOKEN_SIZE (4 + CHALLENGE_SIZE)
+#define MAX_CREDENTIALS 64
 
 typedef struct { void *dwLower; void *dwUpper; } SecHandle;
 typedef struct { uint32_t LowPart; int32_t HighPart; } SecInteger;
@@ -54,6 +59,9 @@ static SecPkgInfo packages[] = {
     { 0, 1, 10, 2888, "NTLM", "NTLM stand-in" },
 };
 
+/* The package of each credentials handle given out; NULL for a free slot. */
+static SecPkgInfo *credentials[MAX_CREDENTIALS];
+
 /* Their addresses mark the handles this library gave out. */
 static char credentials_tag;
 static char context_tag;
@@ -64,6 +72,12 @@ static SecPkgInfo *find_package(const char *name)
         if (strcasecmp(packages[i].Name, name) == 0)
             return &packages[i];
     return NULL;
+}
+
+static SecPkgInfo **find_credentials(SecHandle *credential)
+{
+    SecPkgInfo **slot = credential != NULL && credential->dwUpper == &credentials_tag ? credential->dwLower : NULL;
+    return slot != NULL && *slot != NULL ? slot : NULL;
 }
 
 static Context *find_context(SecHandle *context)
@@ -90,9 +104,30 @@ int32_t AcquireCredentialsHandle(const char *principal, const char *package, int
     SecPkgInfo *info = find_package(package);
     if (info == NULL)
         return SEC_E_SECPKG_NOT_FOUND;
-    credential->dwLower = info;
-    credential->dwUpper = &credentials_tag;
-    never_expires(expiry);
+    for (int i = 0; i < MAX_CREDENTIALS; i++)
+        if (__sync_bool_compare_and_swap(&credentials[i], NULL, info))
+        {
+            credential->dwLower = &credentials[i];
+            credential->dwUpper = &credentials_tag;
+            never_expires(expiry);
+            return SEC_E_OK;
+        }
+    return SEC_E_INSUFFICIENT_MEMORY;
+}
+
+int32_t FreeCredentialsHandle(SecHandle *credential)
+{
+    SecPkgInfo **slot = find_credentials(credential);
+    if (slot == NULL)
+        return SEC_E_INVALID_HANDLE;
+    *slot = NULL;
+    credential->dwLower = NULL;
+    credential->dwUpper = NULL;
+    return SEC_E_OK;
+}
+
+int32_t FreeContextBuffer(void *buffer)
+{
     return SEC_E_OK;
 }
 
@@ -101,7 +136,7 @@ int32_t AcceptSecurityContext(SecHandle *credential, SecHandle *context, SecBuff
                               uint32_t *contextAttributes, SecInteger *expiry)
 {
     Context *state = find_context(context);
-    if (credential->dwUpper != &credentials_tag || (context != NULL && state == NULL))
+    if (find_credentials(credential) == NULL || (context != NULL && state == NULL))
         return SEC_E_INVALID_HANDLE;
     if (input->cBuffers < 1 || output->cBuffers < 1 || input->pBuffers->BufferType != SECBUFFER_TOKEN)
         return SEC_E_INVALID_TOKEN;

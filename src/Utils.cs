@@ -190,7 +190,11 @@ namespace Belveza.Security
                 String accountName = rule.IdentityReference.Value;
 
                 AceEntry e = result.FirstOrDefault(i => i.PrincipalName == accountName || i.SecurityIdentifier == accountName);
-                if (e == null) e = new AceEntry();
+                if (e == null)
+                {
+                    e = new AceEntry();
+                    result.Add(e);
+                }
                 e.FileSystemRights |= rule.FileSystemRights;
                 e.PrincipalName = accountName;
 
@@ -202,8 +206,6 @@ namespace Belveza.Security
                     e.PrincipalName = account.Value;
                     e.SecurityIdentifier = pn;
                 }
-
-                if (!result.Contains(e)) result.Add(e);
             }
 
             return result;

@@ -55,7 +55,7 @@ namespace Belveza.Security.SSPI
 
             Int32 result = SSPIInterface.AcquireCredentialsHandle(null,
                                                                   m_packageName,
-                                                                  (Int32)SSPIInterface.SECPKG_CRED_INBOUND,
+                                                                  SSPIInterface.SECPKG_CRED_INBOUND,
                                                                   IntPtr.Zero,
                                                                   IntPtr.Zero,
                                                                   0,
@@ -100,11 +100,11 @@ namespace Belveza.Security.SSPI
                 SSPIInterface.SecBuffer inputBuffer = new SSPIInterface.SecBuffer();
                 SSPIInterface.SecBuffer outputBuffer = new SSPIInterface.SecBuffer();
 
-                inputBuffer.BufferType = (Int32)SSPIInterface.SECBUFFER_TOKEN;
+                inputBuffer.BufferType = SSPIInterface.SECBUFFER_TOKEN;
                 inputBuffer.cbBuffer = pInbound.Length;
                 inputBuffer.pvBuffer = pinboundHandle.Value.AddrOfPinnedObject();
 
-                outputBuffer.BufferType = (Int32)SSPIInterface.SECBUFFER_TOKEN;
+                outputBuffer.BufferType = SSPIInterface.SECBUFFER_TOKEN;
                 outputBuffer.cbBuffer = bOutBoundBuffer.Length;
                 outputBuffer.pvBuffer = poutboundHandle.Value.AddrOfPinnedObject();
 
@@ -149,10 +149,10 @@ namespace Belveza.Security.SSPI
 
                 switch (result)
                 {
-                    case (Int32)SSPIInterface.SEC_E_LOGON_DENIED:
+                    case SSPIInterface.SEC_E_LOGON_DENIED:
                         m_state = SSPIAuthState.AuthFailed;
                         break;
-                    case ((int)SSPIInterface.SEC_E_OK):
+                    case SSPIInterface.SEC_E_OK:
                     case SSPIInterface.SEC_I_COMPLETE_NEEDED:
                         m_state = SSPIAuthState.AuthSuccess;
                         break;

@@ -98,7 +98,7 @@ public class CertificateExporter : IDisposable
         {
             int port = m_uri.Port;
             if (port <= 0)
-                port = 636;
+                port = LDAPUrlBuilder.LDAP_PORT_SSL;
 
             LdapDirectoryIdentifier ldi = new LdapDirectoryIdentifier(m_uri.Host, port);
             using (LdapConnection con = new LdapConnection(ldi))

@@ -13,7 +13,7 @@ namespace Belveza.Security.Certificates
         private string m_caPfxFileName = null;
 
         private X509Certificate m_caCertificate = null;
-        private int m_validDays = 365;
+        private int m_validDays = CertificateGlobals.ValidDaysClientCert;
         private int m_keySize = CertificateGlobals.KeySize;
 
         public CACertificateAuthority(string dirPathOrPfxFile = null, string caName = null, string rootPassword = null) 

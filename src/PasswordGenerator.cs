@@ -87,9 +87,7 @@ namespace Belveza.Security
             int upperBound = charArray.GetUpperBound(0);
             int randomCharPosition = GetCryptographicRandomNumber(charArray.GetLowerBound(0), upperBound + 1);
 
-            var result = charArray[randomCharPosition];
-            
-            return result;
+            return charArray[randomCharPosition];
         }
 
         public string Generate()
@@ -213,8 +211,7 @@ namespace Belveza.Security
 
         public static PasswordGenerator FromMask(string mask)
         {
-            var maskInput = mask;
-            return new PasswordGenerator(useLowerLetters: true, useUpperCaseLetters: true, useNumbers: true,mask:maskInput);
+            return new PasswordGenerator(useLowerLetters: true, useUpperCaseLetters: true, useNumbers: true,mask:mask);
         }
 
         public string Mask

@@ -70,7 +70,7 @@ namespace Belveza.Security
         /// <returns></returns>
         public static string GetWellknownSid(WellKnownSidType sidType)
         {
-            SecurityIdentifier sid = new SecurityIdentifier(sidType, null as SecurityIdentifier);
+            SecurityIdentifier sid = new SecurityIdentifier(sidType, null);
             return sid.Value;
         }
 
@@ -85,7 +85,7 @@ namespace Belveza.Security
             {
                 try
                 {
-                    SecurityIdentifier sid = new SecurityIdentifier(t, null as SecurityIdentifier);
+                    SecurityIdentifier sid = new SecurityIdentifier(t, null);
                     dic[t] = sid.Value;
                 }
                 catch (Exception) { }

@@ -166,17 +166,16 @@ namespace Belveza.Security.Certificates
                 pfxFileName = Path.Combine(m_dirPath, "intermediate-" + intermediateIndex.Value.ToString() + ".pfx");
             }
             var (certWithPrivateKey, parentCollection) = CertificateTools.LoadCertificateAndCollectionFromPfx(pfxFileName, m_rootPassword);
-            var ca = certWithPrivateKey;
-            if (ca == null)
+            if (certWithPrivateKey == null)
             {
                 throw new Exception("Could not load a certificate with private key from " + pfxFileName + ".");
             }
 
-            var signedCert = CertificateTools.CreateAndSignCertificate(subjectName: deviceSubjectName, signingCertificate: ca,
+            var signedCert = CertificateTools.CreateAndSignCertificate(subjectName: deviceSubjectName, signingCertificate: certWithPrivateKey,
                 m_keySize, m_validDays, webServer: webServer, altDnsNames: altDnsNames, ipAddresses: ipAddresses);
 
             string pfxFile = Path.Combine(m_dirPath, deviceSubjectName + ".pfx");
-            var subPubKeyCert = CertificateTools.ExportCertificatePublicKey(ca);
+            var subPubKeyCert = CertificateTools.ExportCertificatePublicKey(certWithPrivateKey);
             parentCollection.Add(subPubKeyCert);
 
             CertificateTools.SaveCertificateToPfxFile(pfxFile, m_rootPassword, signedCert, certWithPrivateKey, parentCollection);

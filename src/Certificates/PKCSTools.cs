@@ -44,8 +44,7 @@ namespace Belveza.Security.Certificates
 
                     if (cert != null)
                     {
-                        var info = cert.Certificate;
-                        result["cert.cer"] = PKCSTools.ExportToPEM(info);
+                        result["cert.cer"] = PKCSTools.ExportToPEM(cert.Certificate);
                     }
 
                     if (chain != null)

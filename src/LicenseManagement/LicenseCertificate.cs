@@ -38,8 +38,7 @@ namespace Belveza.Security.LicenseManagement
             {
                 string[] pwdToTry = new string[] { password, Utils.MD5(password) };
                 StreamReader sreader = new StreamReader(stm, System.Text.Encoding.UTF8);
-                string strData = null;
-                strData = sreader.ReadToEnd();
+                string strData = sreader.ReadToEnd();
                 if (LicenseCertificateContainer.IsContainerXml(strData))
                 {
                     var container = LicenseCertificateContainer.FromString(strData);

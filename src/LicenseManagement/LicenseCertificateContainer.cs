@@ -21,7 +21,7 @@ namespace Belveza.Security.LicenseManagement
                     try
                     {
 
-                        LicenseCertificate lcert = LicenseCertificate.Load(mstm, password);
+                        LicenseCertificate.Load(mstm, password);
                         result = true;
                     }
                     catch (Exception) { }

@@ -28,14 +28,14 @@ namespace Belveza.Security.TOTP
             while (i < data.Length)
             {
                 // Get up to the next 8 bits
-                currentByte = data[i] >= 0 ? data[i] : data[i] + 256;
+                currentByte = data[i];
 
                 if (index > (IN_BYTE_SIZE - OUT_BYTE_SIZE))
                 {
                     // Grab the next byte to complete the partial byte
                     if ((i + 1) < data.Length)
                     {
-                        nextByte = data[i + 1] >= 0 ? data[i + 1] : data[i + 1] + 256;
+                        nextByte = data[i + 1];
                     }
                     else
                     {

@@ -17,10 +17,6 @@ namespace Belveza.Security.Tokens
 
         private static JsonSerializerSettings getJsonSettings()
         {
-            DefaultContractResolver contractResolver = new DefaultContractResolver
-            {
-                NamingStrategy = new CamelCaseNamingStrategy()
-            };
             var jsonSerializerOptions = new JsonSerializerSettings
             {
                 DateFormatString = "yyyyMMddHHmmss",
@@ -52,8 +48,7 @@ namespace Belveza.Security.Tokens
 
         public APIToken GetToken(string tokenCode)
         {
-            var txt = Tokens.SingleOrDefault(i => i.Token == tokenCode);
-            return txt;
+            return Tokens.SingleOrDefault(i => i.Token == tokenCode);
         }
 
         public APIToken NewToken(DateTime? validUntil = null, string userName = null)

@@ -54,7 +54,7 @@ namespace Belveza.Security
             }
             return encstr.ToString();
         }
-        private static string formatKey(byte[] bytes)
+        private static string formatBytes(byte[] bytes)
         {
             StringBuilder s = new StringBuilder();
             for (int i = 0; i < bytes.Length; i++)
@@ -150,7 +150,7 @@ namespace Belveza.Security
             {
                 byte[] bytes = Encoding.UTF8.GetBytes(password);
                 byte[] encrypted = transform.TransformFinalBlock(bytes, 0, bytes.Length);
-                encPassword = ENC_PREFIX + formatKey(encrypted).Replace("-", string.Empty) + ENC_SUFFIX;
+                encPassword = ENC_PREFIX + formatBytes(encrypted).Replace("-", string.Empty) + ENC_SUFFIX;
             }
             return encPassword;
         }

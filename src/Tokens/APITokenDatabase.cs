@@ -17,21 +17,21 @@ namespace Belveza.Security.Tokens
 
         private static JsonSerializerSettings getJsonSettings()
         {
-            var jsonSerializerOptions = new JsonSerializerSettings
+            var jsonSerializerSettings = new JsonSerializerSettings
             {
                 DateFormatString = "yyyyMMddHHmmss",
                 Formatting = Formatting.Indented,
                 ContractResolver = new CamelCasePropertyNamesContractResolver()
             };
-            return jsonSerializerOptions;
+            return jsonSerializerSettings;
         }
 
         public static APITokenDatabase FromFile(string fileName)
         {
             var json = File.ReadAllText(fileName, Encoding.UTF8);
-            var o = JsonConvert.DeserializeObject<APITokenDatabase>(json, getJsonSettings());
-            o.FileName = fileName;
-            return o;
+            var database = JsonConvert.DeserializeObject<APITokenDatabase>(json, getJsonSettings());
+            database.FileName = fileName;
+            return database;
         }
 
 
@@ -40,8 +40,7 @@ namespace Belveza.Security.Tokens
             using (var reader = new StreamReader(stm, Encoding.UTF8))
             {
                 var json = reader.ReadToEnd();
-                var o = JsonConvert.DeserializeObject<APITokenDatabase>(json, getJsonSettings());
-                return o;
+                return JsonConvert.DeserializeObject<APITokenDatabase>(json, getJsonSettings());
             }
         }
 
@@ -53,26 +52,26 @@ namespace Belveza.Security.Tokens
 
         public APIToken NewToken(DateTime? validUntil = null, string userName = null)
         {
-            var token = Guid.NewGuid().ToString().Replace("-", "");
-            var i = new APIToken
+            var tokenCode = Guid.NewGuid().ToString().Replace("-", "");
+            var token = new APIToken
             {
-                Token = token,
+                Token = tokenCode,
                 ValidUntil = validUntil,
                 UserName = userName
             };
-            Tokens.Add(i);
-            return i;
+            Tokens.Add(token);
+            return token;
         }
 
         public bool VerifyToken(string tokenCode)
         {
-            var txt = Tokens.SingleOrDefault(i => i.Token == tokenCode);
+            var token = Tokens.SingleOrDefault(i => i.Token == tokenCode);
             var result = false;
-            if (txt != null)
+            if (token != null)
             {
-                if (txt.ValidUntil == null || txt.ValidUntil.Value > DateTime.Now)
+                if (token.ValidUntil == null || token.ValidUntil.Value > DateTime.Now)
                 {
-                    if (!txt.Locked) result = true;
+                    if (!token.Locked) result = true;
                 }
             }
             return result;

@@ -164,26 +164,9 @@ namespace Belveza.Security
         /// <returns>The collection of AceEntry objects</returns>
         public static List<AceEntry> GetAceEntries(string fileNameOrDir, bool includeExplicit = true, bool includeInherited = true)
         {
-            AuthorizationRuleCollection rules = null;
+            AuthorizationRuleCollection rules = getFileSystemSecurity(fileNameOrDir).GetAccessRules(includeExplicit, includeInherited, typeof(SecurityIdentifier));
 
             List<AceEntry> result = new List<AceEntry>();
-
-            if (Directory.Exists(fileNameOrDir))
-            {
-                DirectoryInfo dInfo = new DirectoryInfo(fileNameOrDir);
-                DirectorySecurity dSecurity = dInfo.GetAccessControl();
-                rules = dSecurity.GetAccessRules(includeExplicit, includeInherited, typeof(SecurityIdentifier));
-            }
-            else if (File.Exists(fileNameOrDir))
-            {
-                FileInfo dInfo = new FileInfo(fileNameOrDir);
-                FileSecurity secInfo = dInfo.GetAccessControl();
-                rules = secInfo.GetAccessRules(includeExplicit, includeInherited, typeof(SecurityIdentifier));
-            }
-            else
-            {
-                throw new FileNotFoundException("Cannot find file/directory: " + fileNameOrDir);
-            }
 
             foreach (FileSystemAccessRule rule in rules.OfType<FileSystemAccessRule>())
             {
@@ -211,7 +194,18 @@ namespace Belveza.Security
             return result;
         }
 
-
+        /// <summary>
+        /// Gets the access control of a folder or a file
+        /// </summary>
+        /// <exception cref="FileNotFoundException"></exception>
+        private static FileSystemSecurity getFileSystemSecurity(string fileNameOrDir)
+        {
+            if (Directory.Exists(fileNameOrDir))
+                return new DirectoryInfo(fileNameOrDir).GetAccessControl();
+            if (File.Exists(fileNameOrDir))
+                return new FileInfo(fileNameOrDir).GetAccessControl();
+            throw new FileNotFoundException("Cannot find file/directory: " + fileNameOrDir);
+        }
 
 
 
@@ -263,13 +257,7 @@ namespace Belveza.Security
         {
             if (entries != null)
             {
-                FileSystemSecurity security;
-                if (Directory.Exists(fileNameOrDir))
-                    security = new DirectoryInfo(fileNameOrDir).GetAccessControl();
-                else if (File.Exists(fileNameOrDir))
-                    security = new FileInfo(fileNameOrDir).GetAccessControl();
-                else
-                    throw new FileNotFoundException("Cannot find file/directory: " + fileNameOrDir);
+                FileSystemSecurity security = getFileSystemSecurity(fileNameOrDir);
 
                 foreach (AceEntry entry in entries)
                 {

@@ -31,24 +31,17 @@ namespace Belveza.Security
                 using (entry)
                 if (entry != null)
                 {
-                    using System.DirectoryServices.DirectorySearcher mysearcher = new System.DirectoryServices.DirectorySearcher(entry);
-                    mysearcher.Filter = "(SAMAccountName=" + EscapeLdapFilterValue(userName) + ")";
-                    System.DirectoryServices.SearchResult result = mysearcher.FindOne();
-
-                    if (result != null)
+                    using System.DirectoryServices.DirectoryEntry userEntry = FindUserEntry(entry, userName);
+                    if (userEntry != null)
                     {
-                        using System.DirectoryServices.DirectoryEntry userEntry = result.GetDirectoryEntry();
-                        if (userEntry != null)
-                        {
-                            //Initialize password change date
-                            userEntry.Properties["pwdLastSet"].Value = -1;
-                            if (!String.IsNullOrEmpty(currentPassword))
-                                userEntry.Invoke("ChangePassword", new Object[] { currentPassword, newPassword });
-                            else
-                                userEntry.Invoke("SetPassword", new Object[] { newPassword });
+                        //Initialize password change date
+                        userEntry.Properties["pwdLastSet"].Value = -1;
+                        if (!String.IsNullOrEmpty(currentPassword))
+                            userEntry.Invoke("ChangePassword", new Object[] { currentPassword, newPassword });
+                        else
+                            userEntry.Invoke("SetPassword", new Object[] { newPassword });
 
-                            userEntry.CommitChanges();
-                        }
+                        userEntry.CommitChanges();
                     }
                 }
             }
@@ -56,6 +49,16 @@ namespace Belveza.Security
             {
                 throw ex;
             }
+        }
+
+        /// <summary>
+        /// Finds the user's entry by SAMAccountName below the given entry; null if there is none
+        /// </summary>
+        private static System.DirectoryServices.DirectoryEntry FindUserEntry(System.DirectoryServices.DirectoryEntry searchRoot, string userName)
+        {
+            using System.DirectoryServices.DirectorySearcher mysearcher = new System.DirectoryServices.DirectorySearcher(searchRoot);
+            mysearcher.Filter = "(SAMAccountName=" + EscapeLdapFilterValue(userName) + ")";
+            return mysearcher.FindOne()?.GetDirectoryEntry();
         }
 
         private static string EscapeLdapFilterValue(string value)
@@ -93,13 +96,9 @@ namespace Belveza.Security
         public void ResetPassword(string userName,string password)
         {
             using System.DirectoryServices.DirectoryEntry entry = new System.DirectoryServices.DirectoryEntry(m_urlBuilder.ToString(), m_urlBuilder.UserName, m_urlBuilder.Password);
-            using System.DirectoryServices.DirectorySearcher mysearcher = new System.DirectoryServices.DirectorySearcher(entry);
-            mysearcher.Filter = "(SAMAccountName=" + EscapeLdapFilterValue(userName) + ")";
-            System.DirectoryServices.SearchResult result = mysearcher.FindOne();
-
-            if (result != null)
+            using System.DirectoryServices.DirectoryEntry userEntry = FindUserEntry(entry, userName);
+            if (userEntry != null)
             {
-                using System.DirectoryServices.DirectoryEntry userEntry = result.GetDirectoryEntry();
                 userEntry.Invoke("SetPassword", new Object[] { password });
                 userEntry.CommitChanges();
             }
